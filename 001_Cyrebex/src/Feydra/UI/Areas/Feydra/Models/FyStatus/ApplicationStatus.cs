@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Cyrebex.Feydra.Contracts.Application;
+
+namespace Cyrebex.Feydra.UI.Areas.Feydra.Models.FyStatus
+{
+    public class ApplicationStatus
+    {
+        public int CurrentLicenses { get; set; }
+        public int ActiveUsers { get; set; }
+        public bool LicenseWarning { get; set; }
+        public IEnumerable<string> RecentLogLines { get; set; }
+    }
+}
