@@ -35,6 +35,7 @@ namespace Cyrebex.Feydra.Engine.Data
             {
                 this.CookieName = info.GetString("CookieName");
                 this.RootFolder = info.GetString("RootFolder");
+                this.HasAcknowledgedEULA = info.GetBoolean("HasAcknowledgedEULA");
                 // Stored as a CreateActionStorage array, not as the CreateAction list, so that
                 // element type passes the binder.
                 this._internalCreateActions = (CreateActionStorage[])info.GetValue("CreateActions", typeof(CreateActionStorage[]));
@@ -44,6 +45,7 @@ namespace Cyrebex.Feydra.Engine.Data
             {
                 info.AddValue("CookieName", this.CookieName, typeof(string));
                 info.AddValue("RootFolder", this.RootFolder, typeof(string));
+                info.AddValue("HasAcknowledgedEULA", this.HasAcknowledgedEULA, typeof(bool));
                 // A null CreateActions list is written as an empty array, so a read back gives an
                 // empty list, not null.
                 info.AddValue("CreateActions", (this.CreateActions ?? Enumerable.Empty<CreateAction>()).Select(ca => new CreateActionStorage() { ActionType = ca.ActionType, Location = ca.Location }).ToArray(), typeof(CreateActionStorage[]));
@@ -84,6 +86,7 @@ namespace Cyrebex.Feydra.Engine.Data
             {
                 CookieName = settings.CookieName,
                 RootFolder = settings.RootFolder,
+                HasAcknowledgedEULA = settings.HasAcknowledgedEULA,
                 CreateActions = settings.CreateActions
             };
         }
@@ -93,6 +96,7 @@ namespace Cyrebex.Feydra.Engine.Data
             SettingsStorage storageSettings = new SettingsStorage();
             storageSettings.CookieName = settings.CookieName;
             storageSettings.RootFolder = settings.RootFolder;
+            storageSettings.HasAcknowledgedEULA = settings.HasAcknowledgedEULA;
             storageSettings.CreateActions = settings.CreateActions;
             this.SerializeData(path, storageSettings);
         }

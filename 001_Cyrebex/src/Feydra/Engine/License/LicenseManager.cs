@@ -10,7 +10,6 @@ using Cyrebex.Feydra.Contracts.Data;
 using Cyrebex.Feydra.Contracts.Diagnostics;
 using Cyrebex.Feydra.Contracts.License;
 using Cyrebex.Feydra.Contracts.License.Data;
-using Cyrebex.Feydra.Engine.Support;
 using Cyrebex.LicensingV3.Validator.Support;
 using Cyrebex.LicensingV3.Contracts.Models;
 

@@ -4,7 +4,6 @@ using Cyrebex.Feydra.Contracts.Data;
 using Cyrebex.Feydra.Contracts.Diagnostics;
 using Cyrebex.Feydra.Contracts.License;
 using Cyrebex.Feydra.Contracts.License.Data;
-using Cyrebex.Feydra.Engine.Support;
 
 namespace Cyrebex.Feydra.Engine.License
 {

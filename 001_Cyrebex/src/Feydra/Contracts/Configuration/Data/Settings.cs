@@ -11,6 +11,7 @@ namespace Cyrebex.Feydra.Contracts.Configuration.Data
     {
         public string CookieName { get; set; }
         public string RootFolder { get; set; }
+        public bool HasAcknowledgedEULA { get; set; }
 
         public IEnumerable<CreateAction> CreateActions { get; set; }
     }

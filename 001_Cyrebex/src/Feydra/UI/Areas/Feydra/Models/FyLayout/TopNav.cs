@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Cyrebex.Feydra.Contracts.Application;
 using Cyrebex.Feydra.Contracts.User;
 using Cyrebex.Feydra.Contracts.User.Data;
 

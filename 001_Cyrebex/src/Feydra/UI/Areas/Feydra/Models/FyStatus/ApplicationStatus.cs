@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Cyrebex.Feydra.Contracts.Application;
 
 namespace Cyrebex.Feydra.UI.Areas.Feydra.Models.FyStatus
 {
