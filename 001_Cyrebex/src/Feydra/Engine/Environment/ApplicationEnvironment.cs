@@ -146,7 +146,7 @@ namespace Cyrebex.Feydra.Engine.Environment
 
         public string DataFolder
         {
-            get { return HostingEnvironment.MapPath("~/App_Data/" + Constants.APP_NAME); }
+            get { return Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "App_Data", Constants.APP_NAME); }
         }
 
         public IEnumerable<string> CheckEnvironment()

@@ -208,14 +208,14 @@ namespace Cyrebex.Feydra.Engine.Resource
         private void PerformCopyFolderAction(CreateAction action, string fileSystemPath)
         {
             string sourceFolder = _appEnvironment.MapPath(action.Location);
-            string destinationFolder = Path.Combine(fileSystemPath, action.Location.Replace("~", "").Replace("/", "\\"));
+            string destinationFolder = Path.Combine(fileSystemPath, action.Location.Replace("~/", "").Replace("/", "\\"));
 
             CopyDirectory(sourceFolder, destinationFolder);
         }
 
         private void PerformCreateFolderAction(CreateAction action, string fileSystemPath)
         {
-            string destinationFolder = Path.Combine(fileSystemPath, action.Location.Replace("~", "").Replace("/", "\\"));
+            string destinationFolder = Path.Combine(fileSystemPath, action.Location.Replace("~/", "").Replace("/", "\\"));
 
             if (!Directory.Exists(destinationFolder))
                 Directory.CreateDirectory(destinationFolder);

@@ -7,6 +7,8 @@ using Cyrebex.Feydra.UI.Modules;
 using Cyrebex.Feydra.UI.Providers;
 using Microsoft.Web.Infrastructure.DynamicModuleHelper;
 
+[assembly: PreApplicationStartMethod(typeof(Cyrebex.Feydra.UI.App_Start.FeydraStart), "Run")]
+
 namespace Cyrebex.Feydra.UI.App_Start
 {
     /// <summary>

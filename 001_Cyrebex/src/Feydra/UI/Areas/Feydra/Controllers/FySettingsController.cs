@@ -26,13 +26,16 @@ namespace Cyrebex.Feydra.UI.Areas.Feydra.Controllers
         [HttpPost]
         public ActionResult Index(SettingsModel model)
         {
-            var saveActions = new List<CreateAction>();
+            var saveActions = new List<CreateAction>((model.CreateActions ?? new CreateAction[0]).Where(ca => !string.IsNullOrEmpty(ca.Location)));
+            if (model.CreateActionTemplate != null && !string.IsNullOrEmpty(model.CreateActionTemplate.Location))
+                saveActions.Add(model.CreateActionTemplate);
             FeydraApplication.SettingsRepo.UpdateSettings(
                 new Settings
                     {
                         CookieName = model.CookieName,
-                        CreateActions = model.CreateActions,
-                        RootFolder = model.RootFolder
+                        CreateActions = saveActions,
+                        RootFolder = model.RootFolder,
+                        HasAcknowledgedEULA = FeydraApplication.SettingsRepo.GetSettings().HasAcknowledgedEULA
                     });
             model.CreateActions = saveActions.ToArray();
             model.CreateActionString = "";
