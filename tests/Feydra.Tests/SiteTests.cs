@@ -159,17 +159,32 @@ namespace Cyrebex.Feydra.Tests
         }
 
         [Fact]
-        public void SitecoreProcessorsResolveTheDevelopersLayoutAndSublayout()
+        public void SitecoreLayoutResolverGivesTheDevelopersLayout()
         {
-            var user = _site.AddUser("sitecore");
-            Directory.CreateDirectory(_site.Site.MapPath("FeydraRoot/sitecore/layouts"));
-            File.WriteAllText(_site.Site.MapPath("FeydraRoot/sitecore/layouts/Main.aspx"), "");
-            File.WriteAllText(_site.Site.MapPath("FeydraRoot/sitecore/layouts/Header.ascx"), "");
-            var query = "/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx";
+            var cookie = AddSitecoreDeveloper("layouts");
 
-            Assert.Equal("Layout: /FeydraRoot/sitecore/layouts/Main.aspx\nSublayout: /FeydraRoot/sitecore/layouts/Header.ascx\n", _site.Get(query, "FeydraUser=" + user.UserId));
-            Assert.Equal("Layout: /layouts/Main.aspx\nSublayout: /layouts/Header.ascx\n", _site.Get(query));
-            Assert.Equal("Layout: /layouts/Other.aspx\nSublayout: /FeydraRoot/sitecore/layouts/Header.ascx\n", _site.Get(query.Replace("Main", "Other"), "FeydraUser=" + user.UserId));
+            Assert.StartsWith("Layout: /FeydraRoot/layouts/layouts/Main.aspx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx", cookie));
+            Assert.StartsWith("Layout: /layouts/Other.aspx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Other.aspx&sublayout=/layouts/Header.ascx", cookie));
+            Assert.StartsWith("Layout: /layouts/Main.aspx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx"));
+        }
+
+        [Fact]
+        public void SitecoreSublayoutRenderingTypeGivesTheDevelopersSublayout()
+        {
+            var cookie = AddSitecoreDeveloper("sublayouts");
+
+            Assert.EndsWith("Sublayout: /FeydraRoot/sublayouts/layouts/Header.ascx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx", cookie));
+            Assert.EndsWith("Sublayout: /layouts/Footer.ascx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Footer.ascx", cookie));
+            Assert.EndsWith("Sublayout: /layouts/Header.ascx\n", _site.Get("/SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx"));
+        }
+
+        private string AddSitecoreDeveloper(string username)
+        {
+            var user = _site.AddUser(username);
+            Directory.CreateDirectory(_site.Site.MapPath("FeydraRoot/" + username + "/layouts"));
+            File.WriteAllText(_site.Site.MapPath("FeydraRoot/" + username + "/layouts/Main.aspx"), "");
+            File.WriteAllText(_site.Site.MapPath("FeydraRoot/" + username + "/layouts/Header.ascx"), "");
+            return "FeydraUser=" + user.UserId;
         }
     }
 
