@@ -94,10 +94,11 @@ namespace Cyrebex.Feydra.Engine.Users
         {
             var users = GetUsers();
             var user = FindUser(users, userId);
+            int totalUsers = users.Count();
             int totalLicenses = _licenseManager.TotalLicenses;
-            if (users.Count() > totalLicenses)
+            if (totalUsers > totalLicenses)
             {
-                _logger.Log(LogType.Warn, "User {0} was not activated: {1} registered users and {2} licenses.", user.Username, users.Count(), totalLicenses);
+                _logger.Log(LogType.Warn, "User {0} was not activated: {1} registered users and {2} licenses.", user.Username, totalUsers, totalLicenses);
                 return false;
             }
             _logger.Log(LogType.Info, "Activated user {0}", user.Username);
