@@ -38,6 +38,7 @@ namespace Cyrebex.Feydra.Tests
             Assert.Contains("<h2>Status</h2>", page);
             Assert.Contains("Current licenses: 0", page);
             Assert.Contains("INFO - Updated Settings:", page);
+            Assert.Contains("INFO - Application started", page);
         }
 
         [Fact]

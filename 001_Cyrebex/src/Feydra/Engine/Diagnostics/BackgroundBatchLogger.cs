@@ -123,9 +123,7 @@ namespace Cyrebex.Feydra.Engine.Diagnostics
                             logDate = message.LogTime.Date;
                             _currentLogFilename = logFilename;
                         }
-                        // The hh format is 12-hour with no AM/PM marker, so morning and evening
-                        // times look alike.
-                        File.AppendAllText(logFilename, string.Format("{0:hh:mm:ss.fff} {1}\r\n", message.LogTime, message.Message));
+                        File.AppendAllText(logFilename, string.Format("{0:HH:mm:ss.fff} {1}\r\n", message.LogTime, message.Message));
                     }
                 }
                 _logWriterThread = null;
@@ -167,8 +165,10 @@ namespace Cyrebex.Feydra.Engine.Diagnostics
                     // Reads only the last 4096 bytes; the first line read there may be cut, so it
                     // is discarded.
                     if (fileStream.Length > 4096)
+                    {
                         fileStream.Seek(-4096, SeekOrigin.End);
-                    log.ReadLine();
+                        log.ReadLine();
+                    }
                     while (!log.EndOfStream)
                         lines.Add(log.ReadLine());
                 }
