@@ -6,6 +6,7 @@ using Cyrebex.Feydra.Contracts.License.Data;
 using Cyrebex.Feydra.Contracts.User.Data;
 using Cyrebex.Feydra.Engine.Configuration;
 using Cyrebex.Feydra.Engine.Data;
+using Cyrebex.Feydra.Engine.Diagnostics;
 using Cyrebex.Feydra.Engine.License;
 using Cyrebex.Feydra.Engine.Resource;
 using Cyrebex.Feydra.Engine.Users;
@@ -144,6 +145,26 @@ namespace Cyrebex.Feydra.Tests
 
             resources.DeleteUserResourceLocation(id);
             Assert.False(Directory.Exists(userFolder));
+        }
+
+        [Fact]
+        public void RecentLogLinesAreReadWhileTheWriterHoldsTheFile()
+        {
+            var logger = new BackgroundBatchLogger(_env);
+            try
+            {
+                var logFile = Path.Combine(_env.DataFolder, "Log", string.Format("Feydra{0:yyyyMMdd}.log", DateTime.Now));
+                Directory.CreateDirectory(Path.GetDirectoryName(logFile));
+                File.WriteAllText(logFile, "first\r\nsecond\r\n");
+
+                // Opened as File.AppendAllText opens it.
+                using (new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.Read))
+                    Assert.Equal(new[] { "first", "second" }, logger.GetRecentLogLines());
+            }
+            finally
+            {
+                logger.ShutdownLogger();
+            }
         }
     }
 }

@@ -45,16 +45,18 @@ namespace Cyrebex.Feydra.Tests
             if (webConfig != null)
                 File.Copy(Path.Combine(root, "tests", "Feydra.Tests", webConfig), Site.MapPath("web.config"), true);
 
-            int port = FreePort();
+            int port = FreePort(), fastCgiPort = FreePort();
             var start = new ProcessStartInfo("bash", "-c 'exec \"$FEYDRA_ROOT/start.sh\" > \"$FEYDRA_SITE/start.log\" 2>&1'") { UseShellExecute = false };
             start.EnvironmentVariables["FEYDRA_ROOT"] = root;
             start.EnvironmentVariables["FEYDRA_SITE"] = Site.Root;
             start.EnvironmentVariables["FEYDRA_PORT"] = port.ToString();
-            start.EnvironmentVariables["FEYDRA_FASTCGI_PORT"] = FreePort().ToString();
+            start.EnvironmentVariables["FEYDRA_FASTCGI_PORT"] = fastCgiPort.ToString();
             start.EnvironmentVariables["FEYDRA_NO_BUILD"] = "1";
             _process = Process.Start(start);
             _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromMinutes(2) };
-            for (int i = 0; i < 120 && Send("/Content/site.css").StatusCode == HttpStatusCode.BadGateway; i++)
+            // Waits for both servers without a request, so that a test's own first requests start
+            // the add-on.
+            for (int i = 0; i < 120 && !(Listening(port) && Listening(fastCgiPort)); i++)
                 Thread.Sleep(500);
         }
 
@@ -110,6 +112,19 @@ namespace Cyrebex.Feydra.Tests
             for (int i = 0; i < 50 && !(File.Exists(logFile) && File.ReadAllText(logFile).Contains(text)); i++)
                 Thread.Sleep(200);
             return File.Exists(logFile) ? File.ReadAllText(logFile) : "";
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         private static int FreePort()

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Cyrebex.Feydra.Engine.Data;
 using Xunit;
 
@@ -23,6 +24,7 @@ namespace Cyrebex.Feydra.Tests
         [Fact]
         public void StartUpInitializesTheSiteAndLogs()
         {
+            _site.Get("/Content/site.css");
             Assert.Contains("INFO - Application started", _site.WaitForLog("Application started"));
             Assert.Contains("MvcWebRazorHostFactory", File.ReadAllText(_site.Site.MapPath("Areas/Feydra/Views/web.config")));
         }
@@ -84,7 +86,7 @@ namespace Cyrebex.Feydra.Tests
 
             Assert.Contains("There are not enough licenses for the registered users", response.Content.ReadAsStringAsync().Result);
             Assert.False(response.Headers.Contains("Set-Cookie") && response.Headers.GetValues("Set-Cookie").Any(c => c.Contains(user.UserId.ToString())));
-            Assert.Contains("Invalid user name nobody", _site.Get("/Feydra/FyUser/Activate/nobody"));
+            Assert.Contains("Invalid user name no{body}", _site.Get("/Feydra/FyUser/Activate/no%7Bbody%7D"));
         }
 
         [Fact]
@@ -201,7 +203,10 @@ namespace Cyrebex.Feydra.Tests
         [Fact]
         public void EveryPageSendsYouToTheAgreementUntilItIsAccepted()
         {
-            Assert.Equal("/Feydra/FyEula", _site.Send("/Feydra/FyUser").Headers.Location.OriginalString);
+            // The first requests arrive together, so the add-on starts in several application
+            // instances at once.
+            var first = Enumerable.Range(0, 4).Select(i => Task.Run(() => _site.Send("/Feydra/FyUser"))).ToArray();
+            Assert.All(first, t => Assert.Equal("/Feydra/FyEula", t.Result.Headers.Location.OriginalString));
             Assert.Contains("name=\"EulaAcknowledged\"", _site.Get("/Feydra/FyEula"));
 
             _site.AcceptEula();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -61,16 +62,16 @@ namespace Cyrebex.Feydra.Engine.Data
                 {
                     if (!_fileLockObjects.ContainsKey(filename))
                     {
-                        _fileLockObjects.Add(filename, new object());
+                        _fileLockObjects.TryAdd(filename, new object());
                     }
                 }
             }
-            // This read is outside _lockerLock, so it can run while another thread is adding a
-            // different name.
+            // This read is outside _lockerLock; the concurrent map lets it run while another thread
+            // is adding a different name.
             return _fileLockObjects[filename];
         }
 
-        private static Dictionary<string, object> _fileLockObjects = new Dictionary<string, object>();
+        private static ConcurrentDictionary<string, object> _fileLockObjects = new ConcurrentDictionary<string, object>();
         private static object _lockerLock = new object();
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace Cyrebex.Feydra.Engine.Diagnostics
         IApplicationEnvironment _applicationEnv;
         public void Log(string message, Exception ex)
         {
-            this.Log(LogType.Error, message);
+            this.Log(LogType.Error, "{0}", message);
             // Logged as Error entries; inner exceptions are handled by recursion, one level per
             // call.
             this.Log(LogType.Error, "Exception {0}({1})\r\n{2}", ex.Message, ex.GetType().Name, ex.StackTrace);
@@ -158,7 +158,7 @@ namespace Cyrebex.Feydra.Engine.Diagnostics
             if (!File.Exists(_currentLogFilename))
                 return lines;
 
-            using (FileStream fileStream = File.Open(_currentLogFilename, FileMode.OpenOrCreate, FileAccess.Read))
+            using (FileStream fileStream = File.Open(_currentLogFilename, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (StreamReader log = new StreamReader(fileStream))
                 {

@@ -39,10 +39,10 @@ namespace Cyrebex.Feydra.UI.App_Start
         public class HttpStartupModule : IHttpModule
         {
             /// <summary>
-            /// This lock is per instance, so the double check with it does not serialize separate
-            /// module instances.
+            /// This lock is shared by every module instance, so the double check with it serializes
+            /// their Init calls.
             /// </summary>
-            public object _registerLock = new object();
+            public static object _registerLock = new object();
             public static bool _registered = false;
             public void Dispose()
             {

@@ -65,7 +65,8 @@ namespace Cyrebex.Feydra.UI.Providers
             CacheDependency cacheDependency = base.GetCacheDependency(virtualPath,
                                                 virtualPathDependencies, utcStart);
 
-            _cacheDependencies.Add(cacheDependency);
+            lock (_cacheDependencies)
+                _cacheDependencies.Add(cacheDependency);
             return cacheDependency;
         }
 

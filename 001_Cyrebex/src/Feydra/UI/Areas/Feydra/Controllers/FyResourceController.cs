@@ -19,7 +19,7 @@ namespace Cyrebex.Feydra.UI.Areas.Feydra.Controllers
             var data = GetCachedResource(fullPath);
             if (data != null)
             {
-                string mimeType = MimeMapping.GetMimeMapping(path);
+                string mimeType = MimeMapping.GetMimeMapping(fullPath);
                 return File(data, mimeType);
             }
             FeydraApplication.Logger.Log(LogType.Warn, "Could not find resource {0}", path);
