@@ -13,7 +13,7 @@ if [ "${FEYDRA_NO_BUILD:-}" != 1 ]; then
     dotnet build "$root/Feydra.sln" -v quiet -nologo
 fi
 mkdir -p "$site/bin"
-for dir in "$root"/001_Cyrebex/bin/Debug/net48 "$root"/002_CyrebexFeydraSC/bin/Debug/net48; do
+for dir in "$root"/Cyrebex.Feydra.UI/bin/Debug/net48 "$root"/Cyrebex.Feydra.SC/bin/Debug/net48; do
     [ -d "$dir" ] && cp "$dir"/*.dll "$site/bin/"
 done
 
