@@ -1,6 +1,6 @@
 <%@ WebHandler Language="C#" Class="SitecorePipeline" %>
-// Plays Sitecore's part for part 2: runs the Feydra processors on the current request as Sitecore's
-// request pipeline would, and shows the paths that came back.
+// Plays Sitecore's part for Cyrebex.Feydra.SC: runs the Feydra processors on the current request as
+// Sitecore's request pipeline would, and shows the paths that came back.
 // Example: /SitecorePipeline.ashx?layout=/layouts/Main.aspx&sublayout=/layouts/Header.ascx
 using System.Collections.Specialized;
 using System.Web;
