@@ -73,9 +73,9 @@ namespace Cyrebex.Feydra.UI
         /// Throws ApplicationException listing every problem, so start-up fails before any service
         /// is created.
         /// </summary>
-        private static void SetupEnvironment(IApplicationEnvironment ApplicationEnvironment)
+        private static void SetupEnvironment(IApplicationEnvironment applicationEnvironment)
         {
-            var errors = ApplicationEnvironment.CheckEnvironment();
+            var errors = applicationEnvironment.CheckEnvironment();
             if (errors.Any())
             {
                 var builder = new System.Text.StringBuilder("Feydra environment can't be configured:\n");
@@ -85,7 +85,7 @@ namespace Cyrebex.Feydra.UI
                 }
                 throw new ApplicationException(builder.ToString());
             }
-            ApplicationEnvironment.DoInitialization();
+            applicationEnvironment.DoInitialization();
         }
     }
 }

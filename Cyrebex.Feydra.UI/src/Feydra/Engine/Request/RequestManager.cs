@@ -23,12 +23,12 @@ namespace Cyrebex.Feydra.Engine.Request
             if (request.Cookies[settings.CookieName] == null)
                 return null;
 
-            var username = request.Cookies[settings.CookieName].Value;
-            if (username == null)
+            var cookieValue = request.Cookies[settings.CookieName].Value;
+            if (cookieValue == null)
                 return null;
 
             Guid userid;
-            if (!Guid.TryParse(username, out userid))
+            if (!Guid.TryParse(cookieValue, out userid))
                 return null;
 
             return userid;

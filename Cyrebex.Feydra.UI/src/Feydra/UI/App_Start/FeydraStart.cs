@@ -79,16 +79,16 @@ namespace Cyrebex.Feydra.UI.App_Start
         /// </summary>
         private static void RegisterRoutes(HttpApplication context)
         {
-            var arg = new AreaRegistrationContext("Feydra", RouteTable.Routes);
+            var areaContext = new AreaRegistrationContext("Feydra", RouteTable.Routes);
 
-            var route = arg.MapRoute("FeydraResources",
+            var route = areaContext.MapRoute("FeydraResources",
                                                   "Feydra/Resource/{*path}",
                                                   new { controller = "FyResource", action = "Render", id = UrlParameter.Optional },
                                                   new[] { "Cyrebex.Feydra.UI.Areas.Feydra.Controllers" });
             RouteTable.Routes.Remove(route);
             RouteTable.Routes.Insert(0, route);
 
-            route = arg.MapRoute("FeydraDefaultRoute",
+            route = areaContext.MapRoute("FeydraDefaultRoute",
                                                   "Feydra/{controller}/{action}/{id}",
                                                   new { controller = "FyStatus", action = "Index", id = UrlParameter.Optional },
                                                   new[] { "Cyrebex.Feydra.UI.Areas.Feydra.Controllers" });
