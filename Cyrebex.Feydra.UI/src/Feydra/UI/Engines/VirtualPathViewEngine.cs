@@ -138,18 +138,16 @@ namespace Cyrebex.Feydra.UI.Engines
 
             if (isAbsolute)
             {
-                var virtualName = viewName;
-                var userName = FeydraApplication.ResourceManager.GetUserResourcePath(virtualName, currentUser);
-                if (FileExists(controllerContext, userName))
-                    return userName;
+                var userPath = FeydraApplication.ResourceManager.GetUserResourcePath(viewName, currentUser);
+                if (FileExists(controllerContext, userPath))
+                    return userPath;
                 return null;
             }
             var areaName = GetAreaName(controllerContext.RouteData);
             // With an area, area formats come before global ones; Union also drops duplicates.
             var viewLocations = !string.IsNullOrEmpty(areaName) ? BuildViewLocations(areaViewPaths.Union(globalViewPaths), controllerContext, viewName, areaName) : BuildViewLocations(globalViewPaths, controllerContext, viewName);
 
-            var viewPath = FindViewPath(viewLocations, controllerContext, areaName, viewName, useCache, currentUser);
-            return viewPath;
+            return FindViewPath(viewLocations, controllerContext, areaName, viewName, useCache, currentUser);
         }
 
         /// <summary>
@@ -264,13 +262,13 @@ namespace Cyrebex.Feydra.UI.Engines
                     return viewLocation;
             }
 
-            foreach (var one in viewPaths)
+            foreach (var viewPath in viewPaths)
             {
-                if (virtualProvider.FileExists(one))
+                if (virtualProvider.FileExists(viewPath))
                 {
                     if (useCache)
-                        _viewLocationCache.InsertViewLocation(_contextProvider, cacheKey, one);
-                    return one;
+                        _viewLocationCache.InsertViewLocation(_contextProvider, cacheKey, viewPath);
+                    return viewPath;
                 }
             }
 

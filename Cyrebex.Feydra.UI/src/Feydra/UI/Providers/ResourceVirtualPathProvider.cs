@@ -47,8 +47,7 @@ namespace Cyrebex.Feydra.UI.Providers
             {
                 return new ResourceVirtualFile(virtualPath);
             }
-            VirtualFile file = base.GetFile(virtualPath);
-            return file;
+            return base.GetFile(virtualPath);
         }
 
         private List<CacheDependency> _cacheDependencies = new List<CacheDependency>();
@@ -72,8 +71,7 @@ namespace Cyrebex.Feydra.UI.Providers
 
         public override string GetCacheKey(string virtualPath)
         {
-            string cacheKey = base.GetCacheKey(virtualPath);
-            return cacheKey;
+            return base.GetCacheKey(virtualPath);
         }
 
         public class ResourceVirtualFile : VirtualFile
@@ -90,8 +88,7 @@ namespace Cyrebex.Feydra.UI.Providers
                 string resourceName = GetResourceName(_path);
 
                 Assembly assembly = Assembly.GetExecutingAssembly();
-                Stream stream = assembly.GetManifestResourceStream(resourceName);
-                return stream;
+                return assembly.GetManifestResourceStream(resourceName);
             }
 
             /// <summary>
