@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Web.UI.WebControls;
 using Cyrebex.Feydra.Contracts.Configuration;
 using Cyrebex.Feydra.Contracts.Configuration.Data;
 using Cyrebex.Feydra.Contracts.Data;

@@ -111,7 +111,7 @@ namespace Cyrebex.Feydra.Engine.Data
                     try
                     {
                         IFormatter formatter = new BinaryFormatter() { Binder = new DataTypeBinder() };
-                        using (Stream stream = new FileStream(filepath, FileMode.Open, FileAccess.Read, System.IO.FileShare.Read))
+                        using (Stream stream = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             // Deserialization errors are not IOExceptions, so they skip the retry
                             // and go straight to the outer log and rethrow.

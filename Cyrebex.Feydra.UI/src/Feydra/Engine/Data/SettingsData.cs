@@ -82,7 +82,7 @@ namespace Cyrebex.Feydra.Engine.Data
             // Fills CreateActions before they are copied into the returned plain Settings.
             settings.PopulateSubObjects();
             // Returns a plain Settings so the storage type never leaves this class.
-            return new Contracts.Configuration.Data.Settings()
+            return new Settings()
             {
                 CookieName = settings.CookieName,
                 RootFolder = settings.RootFolder,

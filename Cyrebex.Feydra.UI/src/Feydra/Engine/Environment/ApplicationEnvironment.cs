@@ -125,7 +125,7 @@ namespace Cyrebex.Feydra.Engine.Environment
                 string viewPath = HostingEnvironment.MapPath(String.Format("~/Areas/{0}/Views", Constants.APP_NAME));
                 if (!Directory.Exists(viewPath)) Directory.CreateDirectory(viewPath);
 
-                string filePath = System.IO.Path.Combine(viewPath, "web.config");
+                string filePath = Path.Combine(viewPath, "web.config");
                 if (File.Exists(filePath))
                 {
                     FileAttributes attr = File.GetAttributes(filePath);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Cyrebex.Feydra.Contracts.Diagnostics;
 using Cyrebex.Feydra.Contracts.License;
 using Cyrebex.Feydra.Contracts.License.Data;
 using Cyrebex.Feydra.Contracts.User;
@@ -51,7 +52,7 @@ namespace Cyrebex.Feydra.UI.Areas.Feydra.Controllers
                      select u).Any())
                 {
                     ModelState.AddModelError("DupUsername", "This username already exists");
-                    FeydraApplication.Logger.Log(Cyrebex.Feydra.Contracts.Diagnostics.LogType.Warn, "Attempt to add a duplicate user {0}", model.Username);
+                    FeydraApplication.Logger.Log(LogType.Warn, "Attempt to add a duplicate user {0}", model.Username);
                     return View(model);
                 }
                 var userId = FeydraApplication.UserRepo.AddUser(model);
